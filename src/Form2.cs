@@ -119,7 +119,7 @@ namespace BootFlasher
             
             foreach (string in_37 in Input_S37)
             {
-                name = in_37.Substring(in_37.LastIndexOf(@"\") + 1);
+                name = Path.GetFileName(in_37);
                 if (!LB1.Items.Contains(name))
                 {
                     LB1.Items.Add(name);
@@ -129,7 +129,7 @@ namespace BootFlasher
             Input_S19 = Directory.GetFiles(Source_Dir, "*.S19");
             foreach (string in_19 in Input_S19)
             {
-                comboBox1.Items.Add(in_19.Substring(in_19.LastIndexOf(@"\") + 1));
+                comboBox1.Items.Add(Path.GetFileName(in_19));
             }
             Init_SW_Pick();
 
