@@ -571,6 +571,9 @@ namespace BootFlasher
                 target_addr = 0x1200;  //  start of flash after L2R code block
                 next_seg_addr = 0x1200;
                 block_end = 0xEC00;   //  first address that is non-odd for even page, i.e., odd boundary
+                start_of_all = true;  //  every build opens with FF00 and a zero back link
+                last_seg_page = 0x00;
+                last_seg_end_addr = 0x00;
                 string Filelist = "PAGE" + Convert.ToString(page / 4, 10) + ".S19";  //  start page is always 0x04
                 OutFileList.WriteLine(Filelist);
                 OutFile = File.CreateText(Selected_Dir + @"\" + Filelist);
@@ -770,9 +773,9 @@ namespace BootFlasher
             // catalog.
             start_record[3] = Convert.ToString(i, 16).PadLeft(2, '0');
 
-            // FF00 is written while start_of_all is still set, FF01 marks a catalog's first
-            // segment, and FF02 marks a continuation. Only the first two store the catalog's start
-            // page and address for the tables.
+            // FF00 opens the build's first segment, while start_of_all is still set, FF01 marks a
+            // catalog's first segment, and FF02 marks a continuation. Only the first two store the
+            // catalog's start page and address for the tables.
             if (start_of_all)
             {
                 start_record[4] = "FF00";
@@ -811,7 +814,8 @@ namespace BootFlasher
             start_record[6] = Convert.ToString(target_addr + (record_size[i] * (seg_data_records + 1)), 16).PadLeft(4, '0');
 
             // This is the back link to the previous segment's end record, which make_end_record
-            // stores. Before any end record has been made these fields hold their initial zero.
+            // stores. Before the build's first end record these fields hold the zero that
+            // button3_Click sets.
             start_record[7] = Convert.ToString(last_seg_page, 16).PadLeft(2, '0');
             start_record[8] = Convert.ToString(last_seg_end_addr, 16).PadLeft(4, '0');
             start_record[9] = Convert.ToString(record_size[i], 16).PadLeft(2, '0');
