@@ -53,13 +53,28 @@ namespace BootFlasher.Tests
             File.WriteAllLines(Source(name), lines);
         }
 
+        private void Catalogs(params string[] names)
+        {
+            foreach (string name in names)
+            {
+                Catalog(name, "434141", 0x20, 1);
+            }
+        }
+
+        // Two catalogs of different record sizes and a loader.
+        private void SmallSet()
+        {
+            Catalog("CATA.S37", "434141", 0x20, 3);
+            Catalog("CATB.S37", "434142", 0x10, 2);
+            File.WriteAllText(Source("LOADER.S19"), Loader);
+        }
+
         private const string Loader = "S00600004844521B\nS1130400000000000000000000000000000000E8\nS11312001111111111111111111111111111111100\nS113FFE02222222222222222222222222222222200\nS9030000FC\n";
 
-        private Form2 Open()
+        private void Open()
         {
             form = new Form2(Source_Dir, Default_Dir, User_Dir, Current_Dir);
             form.Show();
-            return form;
         }
 
         private static T Get<T>(object o, string name)
@@ -108,7 +123,7 @@ namespace BootFlasher.Tests
             return said;
         }
 
-        // Build Folder Options: a typed name, or a listed folder when name is null; cancel when
+        // Build Folder Options: a typed name, or a listed folder when typed is null; cancel when
         // both are null. Returns the folders Form4 listed.
         private string[] Options(string typed, string listed = null)
         {
@@ -128,6 +143,13 @@ namespace BootFlasher.Tests
             return shown;
         }
 
+        private static readonly MouseEventArgs Click = new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0);
+
+        private void MoveAll()
+        {
+            Call(form, "button5_MouseClick", Click);
+        }
+
         private List<string> Build()
         {
             return Answering(() => Call(form, "button3_Click", EventArgs.Empty), dialog => dialog.DialogResult = DialogResult.OK);
@@ -139,9 +161,7 @@ namespace BootFlasher.Tests
         [Fact]
         public void Opening_lists_saved_order_first_and_preselects_newest_software()
         {
-            Catalog("CATA.S37", "434141", 0x20, 1);
-            Catalog("CATB.S37", "434142", 0x20, 1);
-            Catalog("CATC.S37", "434143", 0x20, 1);
+            Catalogs("CATA.S37", "CATB.S37", "CATC.S37");
             File.WriteAllText(Source("ONE.S19"), Loader);
             File.WriteAllText(Source("TWO.S19"), Loader);
             // The newest is the one Directory.GetFiles gives second, so the first is not enough.
@@ -163,9 +183,7 @@ namespace BootFlasher.Tests
         [Fact]
         public void Build_folder_options_create_choose_and_restore_a_saved_build()
         {
-            Catalog("CATA.S37", "434141", 0x20, 1);
-            Catalog("CATB.S37", "434142", 0x20, 1);
-            Catalog("CATC.S37", "434143", 0x20, 1);
+            Catalogs("CATA.S37", "CATB.S37", "CATC.S37");
             File.WriteAllText(Source("OLD.S19"), Loader);
             File.WriteAllText(Source("NEW.S19"), Loader);
             File.SetLastWriteTime(Source("OLD.S19"), new DateTime(2020, 1, 1));
@@ -216,13 +234,11 @@ namespace BootFlasher.Tests
         [Fact]
         public void Build_writes_the_flash_set()
         {
-            Catalog("CATA.S37", "434141", 0x20, 3);
-            Catalog("CATB.S37", "434142", 0x10, 2);
-            File.WriteAllText(Source("LOADER.S19"), Loader);
+            SmallSet();
             Open();
             Options("Set");
             File.WriteAllText(User("Set", "stale.txt"), "old");
-            Call(form, "button5_MouseClick", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
+            MoveAll();
 
             Assert.Equal(new[] { "Message: Database Built Successfully!" }, Build());
 
@@ -273,7 +289,7 @@ namespace BootFlasher.Tests
             File.WriteAllText(Source("LOADER.S19"), Loader);
             Open();
             Options("Big");
-            Call(form, "button5_MouseClick", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
+            MoveAll();
 
             Build();
 
@@ -296,12 +312,10 @@ namespace BootFlasher.Tests
         [Fact]
         public void Build_twice_in_one_run_writes_the_same_flash_set()
         {
-            Catalog("CATA.S37", "434141", 0x20, 3);
-            Catalog("CATB.S37", "434142", 0x10, 2);
-            File.WriteAllText(Source("LOADER.S19"), Loader);
+            SmallSet();
             Open();
             Options("Twice");
-            Call(form, "button5_MouseClick", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
+            MoveAll();
 
             Build();
             string[] first = File.ReadAllLines(User("Twice", "PAGE1.S19"));
@@ -314,7 +328,7 @@ namespace BootFlasher.Tests
         [Fact]
         public void Build_refuses_the_default_folder_an_empty_selection_and_no_software()
         {
-            Catalog("CATA.S37", "434141", 0x20, 1);
+            Catalogs("CATA.S37");
             Open();
 
             Assert.Equal(new[] { "Message: Please create or select a uniquely named folder under the UserData folder" }, Build());
@@ -324,7 +338,7 @@ namespace BootFlasher.Tests
             Assert.Equal(new[] { "Message: You must select at least one catalog" }, Build());
             Assert.Empty(Directory.GetFiles(User("Set")));
 
-            Call(form, "button5_MouseClick", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
+            MoveAll();
             Assert.Equal(new[] { "Did You Forget?: Please select Software Version" }, Build());
             Assert.False(File.Exists(User("Set", "PAGE1.S19")));
             Assert.Equal(Current_Dir, form.Flash_Dir);
@@ -333,48 +347,42 @@ namespace BootFlasher.Tests
         [Fact]
         public void Move_all_and_drag_between_and_within_the_lists()
         {
-            foreach (string c in new[] { "CATA", "CATB", "CATC", "CATD", "CATE" })
-            {
-                Catalog(c + ".S37", "434141", 0x20, 1);
-            }
+            Catalogs("CATA.S37", "CATB.S37", "CATC.S37", "CATD.S37", "CATE.S37");
             Open();
             ListBox LB1 = Get<ListBox>(form, "LB1"), LB2 = Get<ListBox>(form, "LB2");
             string[] all = Items(LB1);
-            var click = new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0);
 
-            Call(form, "button5_MouseClick", click);
+            MoveAll();
             Assert.Empty(Items(LB1));
             Assert.Equal(all, Items(LB2));
-            Call(form, "button6_MouseClick", click);
+            Call(form, "button6_MouseClick", Click);
             Assert.Equal(all, Items(LB1));
             Assert.Empty(Items(LB2));
+            MoveAll();
 
-            Call(form, "button5_MouseClick", click);
-            LB2.Items.Clear();
-            LB2.Items.AddRange(new object[] { "CATA.S37", "CATB.S37", "CATC.S37", "CATD.S37", "CATE.S37" });
+            // Drag the last one back to Available.
+            LB2.SelectedIndex = 4;
+            Call(form, "LB1_DragDrop", Drop(all[4]));
+            Assert.Equal(new[] { all[4] }, Items(LB1));
 
-            // Drag CATE back to Available.
-            LB2.SelectedItem = "CATE.S37";
-            Call(form, "LB1_DragDrop", Drop("CATE.S37"));
-            Assert.Equal(new[] { "CATE.S37" }, Items(LB1));
-
-            // Drag CATB onto CATD inside Selected: the item is inserted there, then its old slot goes.
+            // Drag the second onto the fourth inside Selected: it is inserted there, then its old
+            // slot goes.
             System.Drawing.Rectangle from = LB2.GetItemRectangle(1), to = LB2.GetItemRectangle(3);
             LB2.SelectedIndex = 1;
             Set(form, "LB2_Drag_X", from.X + 5);
             Set(form, "LB2_Drag_Y", from.Y + 2);
             Set(form, "Item_Index_Source", LB2.IndexFromPoint(from.X + 5, from.Y + 2));
             Moved(0, to.Y - from.Y);
-            Call(form, "LB2_DragDrop", Drop("CATB.S37"));
-            Assert.Equal(new[] { "CATA.S37", "CATC.S37", "CATB.S37", "CATD.S37" }, Items(LB2));
+            Call(form, "LB2_DragDrop", Drop(all[1]));
+            Assert.Equal(new[] { all[0], all[2], all[1], all[3] }, Items(LB2));
 
-            // Drag CATE from Available onto the second item of Selected.
+            // Drag the one in Available onto the second item of Selected.
             LB1.SelectedIndex = 0;
             Set(form, "LB1_Drag_X", 5);
             Set(form, "LB1_Drag_Y", 2);
             Moved(LB2.Location.X - LB1.Location.X, LB2.GetItemRectangle(1).Y + LB2.Location.Y - LB1.Location.Y);
-            Call(form, "LB2_DragDrop", Drop("CATE.S37"));
-            Assert.Equal(new[] { "CATA.S37", "CATE.S37", "CATC.S37", "CATB.S37", "CATD.S37" }, Items(LB2));
+            Call(form, "LB2_DragDrop", Drop(all[4]));
+            Assert.Equal(new[] { all[0], all[4], all[2], all[1], all[3] }, Items(LB2));
             Assert.Empty(Items(LB1));
         }
 
@@ -393,7 +401,7 @@ namespace BootFlasher.Tests
         [Fact]
         public void Done_warns_about_a_folder_without_a_build_and_closes_after_one()
         {
-            Catalog("CATA.S37", "434141", 0x20, 1);
+            Catalogs("CATA.S37");
             File.WriteAllText(Source("LOADER.S19"), Loader);
             Open();
             Options("Set");
@@ -402,7 +410,7 @@ namespace BootFlasher.Tests
             Assert.Equal(new[] { "Notice: The selected folder 'Set' is empty,\na build has not been performed.\nDo you still want to close this form?" }, said);
             Assert.False(form.IsDisposed);
 
-            Call(form, "button5_MouseClick", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
+            MoveAll();
             Build();
             Assert.Empty(Answering(() => Call(form, "button4_Click", EventArgs.Empty), dialog => dialog.DialogResult = DialogResult.No));
             Assert.True(form.IsDisposed);
