@@ -22,7 +22,7 @@ namespace BootFlasher
 
             try
             {
-                source_file_info = get_file_info("http://www.firmware-updates.example/Source_Files/Source.xml");
+                source_file_info = get_file_info("https://www.firmware-updates.example/Source_Files/Source.xml");
             }
             catch(Exception ex)
             {
@@ -51,7 +51,7 @@ namespace BootFlasher
                         {
                             throw new IOException("Invalid file name");
                         }
-                        web_client.DownloadFile("http://www.firmware-updates.example/Source_Files/" + source_file.filename, Source_Dir + @"\" + source_file.fn_wo_txt);
+                        web_client.DownloadFile("https://www.firmware-updates.example/Source_Files/" + source_file.filename, Source_Dir + @"\" + source_file.fn_wo_txt);
                         File.SetLastWriteTime(Source_Dir + @"\" + source_file.fn_wo_txt, source_file.time);
                     }
                     catch(Exception ex)
@@ -63,7 +63,7 @@ namespace BootFlasher
                 }
             }
 
-            default_file_info = get_file_info("http://www.firmware-updates.example/Default_Prog_Files/Def_Prog.xml");
+            default_file_info = get_file_info("https://www.firmware-updates.example/Default_Prog_Files/Def_Prog.xml");
             foreach (string default_file_name in Directory.EnumerateFiles(Default_Dir, "*").Select(Path.GetFileName))
             {
                 bool delete_it = true;
@@ -101,7 +101,7 @@ namespace BootFlasher
                         {
                             throw new IOException("Invalid file name");
                         }
-                        web_client.DownloadFile("http://www.firmware-updates.example/Default_Prog_Files/"+default_file.filename, Default_Dir + @"\" + default_file.fn_wo_txt);
+                        web_client.DownloadFile("https://www.firmware-updates.example/Default_Prog_Files/"+default_file.filename, Default_Dir + @"\" + default_file.fn_wo_txt);
                         File.SetLastWriteTime(Default_Dir + @"\" + default_file.fn_wo_txt, default_file.time);
                     }
                     catch(Exception ex)

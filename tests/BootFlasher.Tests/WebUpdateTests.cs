@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using Xunit;
 
@@ -17,11 +18,15 @@ namespace BootFlasher.Tests
             Directory.CreateDirectory(Path.Combine(root, "site", "Default_Prog_Files"));
             Directory.CreateDirectory(Path.Combine(root, "UserData", "Default_Prog_Files"));
             Directory.CreateDirectory(Path.Combine(root, "Source_Files"));
+            // The stand-in site's self-signed certificate is trusted, and only it.
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
+                certificate.GetCertHashString() == FirmwareSite.Site.Certificate.GetCertHashString();
         }
 
         public void Dispose()
         {
             WebRequest.DefaultWebProxy = proxy;
+            ServicePointManager.ServerCertificateValidationCallback = null;
             Directory.Delete(root, true);
         }
 
@@ -55,7 +60,7 @@ namespace BootFlasher.Tests
             Site("Default_Prog_Files", "Sourcelist.txt", "LOADER.S19\nCATA.S37\n", time);
             File.WriteAllText(Path.Combine(root, "UserData", "Default_Prog_Files", "Old.txt"), "gone");
             int port = FreePort();
-            HttpListener site = FirmwareSite.Site.Start(Path.Combine(root, "site"), port);
+            TcpListener site = FirmwareSite.Site.Start(Path.Combine(root, "site"), port);
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", port);
             try
             {
