@@ -63,7 +63,17 @@ namespace BootFlasher
                 }
             }
 
-            default_file_info = get_file_info("https://www.firmware-updates.example/Default_Prog_Files/Def_Prog.xml");
+            try
+            {
+                default_file_info = get_file_info("https://www.firmware-updates.example/Default_Prog_Files/Def_Prog.xml");
+            }
+            catch(Exception ex)
+            {
+                result_str = "Failed to Connect to Website\n\n" + ex.Message;
+                web_client.Dispose();
+                return result_str;
+            }
+
             foreach (string default_file_name in Directory.EnumerateFiles(Default_Dir, "*").Select(Path.GetFileName))
             {
                 bool delete_it = true;

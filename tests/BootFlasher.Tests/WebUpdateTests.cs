@@ -80,11 +80,26 @@ namespace BootFlasher.Tests
         }
 
         [Fact]
-        public void Update_without_a_site_fails_to_connect()
+        public void Update_without_a_site_or_its_default_listing_fails_to_connect()
         {
-            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", FreePort());
+            int port = FreePort();
+            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", port);
 
             Assert.StartsWith("Failed to Connect to Website", Update());
+
+            // The source files come, then the default listing is missing.
+            Site("Source_Files", "LOADER.S19.txt", "S9030000FC\n", DateTime.Now);
+            Directory.Delete(Path.Combine(root, "site", "Default_Prog_Files"));
+            TcpListener site = FirmwareSite.Site.Start(Path.Combine(root, "site"), port);
+            try
+            {
+                Assert.StartsWith("Failed to Connect to Website", Update());
+                Assert.True(File.Exists(Path.Combine(root, "Source_Files", "LOADER.S19")));
+            }
+            finally
+            {
+                site.Stop();
+            }
         }
     }
 }
