@@ -755,6 +755,7 @@ namespace BootFlasher
             {
                 MessageBox.Show("Please select Software Version", "Did You Forget?");
                 OutFileList.Close();
+                OutSourceList.Close();
             }
         }
 
