@@ -700,7 +700,7 @@ namespace BootFlasher
 
                 for (i = 0; (input_string = InFile.ReadLine()) != null; )  //  collect needed lines in input_string
                 {
-                    if (input_string.Substring(0, 2) == "S1")      //  only keep the S1 records
+                    if (input_string.StartsWith("S1"))      //  only keep the S1 records
                     {
                         address = Convert.ToInt32(input_string.Substring(4, 4), 16);
 
@@ -1099,6 +1099,7 @@ namespace BootFlasher
         /// </summary>
         private void Init_SW_Pick()
         {   
+            File_Date = new DateTime[Input_S19.Length];
             for (int i = 0; i < Input_S19.Length; i++)
             {
                 File_Date[i] = File.GetLastWriteTime(Input_S19[i]);
