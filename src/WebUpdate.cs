@@ -133,7 +133,7 @@ namespace BootFlasher
         {
             ArrayList files = new ArrayList();
             IEnumerable<XElement> file_info = XDocument.Load(path).Descendants("File");
-            TimeZoneInfo chicago_tz = TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time");
+            TimeZoneInfo chicago_tz = TimeZoneInfo.FindSystemTimeZoneById("Central Standard Time");
             TimeZoneInfo local_tz = TimeZoneInfo.Local;
             foreach (var file in file_info)
             {

@@ -137,14 +137,14 @@ namespace FirmwareSite
         }
 
         // One <File Name SizeByte ModifiedDate/> a file: the size with thousands commas, the write
-        // time in Eastern time as M/d/yyyy h:mm:ss tt.
+        // time in Central time as M/d/yyyy h:mm:ss tt.
         private static byte[] Listing(string dir)
         {
-            TimeZoneInfo eastern = TimeZoneInfo.FindSystemTimeZoneById("Eastern Standard Time");
+            TimeZoneInfo central = TimeZoneInfo.FindSystemTimeZoneById("Central Standard Time");
             XElement files = new XElement("Files", Directory.GetFiles(dir).Select(f => new XElement("File",
                 new XAttribute("Name", Path.GetFileName(f)),
                 new XAttribute("SizeByte", new FileInfo(f).Length.ToString("N0", CultureInfo.InvariantCulture)),
-                new XAttribute("ModifiedDate", TimeZoneInfo.ConvertTime(File.GetLastWriteTime(f), eastern).ToString("M/d/yyyy h:mm:ss tt", CultureInfo.InvariantCulture)))));
+                new XAttribute("ModifiedDate", TimeZoneInfo.ConvertTime(File.GetLastWriteTime(f), central).ToString("M/d/yyyy h:mm:ss tt", CultureInfo.InvariantCulture)))));
             return Encoding.UTF8.GetBytes(files.ToString());
         }
     }
