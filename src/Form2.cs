@@ -474,7 +474,7 @@ namespace BootFlasher
             string[] page_hex = new string[33];
             string[] length_hex = new string[33];
             string temp_S37;
-            int[] temp_int_addr = new int[33];
+            int[] cat_byte_count = new int[33];
             int[] temp_int_pagenum = new int[33];
 
             if (Selected_Dir.EndsWith("Default_Prog_Files"))
@@ -489,8 +489,7 @@ namespace BootFlasher
                 return;
             }
 
-            string[] files = new string[20];
-            files = Directory.GetFiles(Selected_Dir);
+            string[] files = Directory.GetFiles(Selected_Dir);
             // Only folders whose path contains UserData are emptied first. Elsewhere old files
             // stay and same-named ones are overwritten.
             if (files.Length != 0 && Selected_Dir.Contains("UserData"))
@@ -537,7 +536,7 @@ namespace BootFlasher
                     // Fields are read from the first line by character offset: 12-17 go to the
                     // second table, 18-19 are the page, 20-21 the record size and 22-29 the
                     // catalog byte count.
-                    temp_int_addr[i] = Convert.ToInt32(temp_S37.Substring(22, 8), 16);
+                    cat_byte_count[i] = Convert.ToInt32(temp_S37.Substring(22, 8), 16);
                     temp_int_pagenum[i] = Convert.ToInt32(temp_S37.Substring(18, 2), 16);
                     // Record sizes for all catalogs are collected before writing so
                     // make_end_record can look ahead to catalog i+1.
@@ -596,7 +595,7 @@ namespace BootFlasher
                     // The catalog byte count from the header line seeds cat_remainder. Each data
                     // line subtracts record_size, and segments keep starting while it stays above
                     // zero.
-                    cat_remainder = temp_int_addr[i];
+                    cat_remainder = cat_byte_count[i];
 
                     while (cat_remainder > 0)
                     {
