@@ -132,10 +132,10 @@ namespace BootFlasher
         private ArrayList get_file_info(string path)
         {
             ArrayList files = new ArrayList();
-            IEnumerable<XElement> file_info = XDocument.Load(path).Descendants("File");
+            IEnumerable<XElement> file_elements = XDocument.Load(path).Descendants("File");
             TimeZoneInfo chicago_tz = TimeZoneInfo.FindSystemTimeZoneById("Central Standard Time");
             TimeZoneInfo local_tz = TimeZoneInfo.Local;
-            foreach (var file in file_info)
+            foreach (var file in file_elements)
             {
                 file_info xml_info = new file_info();
                 xml_info.filename = file.Attribute("Name").Value;
